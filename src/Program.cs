@@ -1,6 +1,5 @@
 using Gemstone.Configuration;
 using Gemstone.Data;
-using Gemstone.DateTimeExtensions;
 using Gemstone.Expressions.Model;
 using Gemstone.IO;
 using Gemstone.StringExtensions;

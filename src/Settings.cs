@@ -1,3 +1,4 @@
+using System.Reflection;
 using Gemstone.Configuration;
 
 namespace ICCPConfigLoader;
@@ -49,7 +50,19 @@ public class Settings : IDefineSettings
     public int CommandDelayMilliseconds { get; set; } = 1000;
     public int ProcessTimeoutMilliseconds { get; set; } = 30000;
 
-    public static void DefineSettings(Gemstone.Configuration.Settings settings, string settingsCategory)
+    /// <summary>
+    /// Takes each setting's value from the section that DefineSettings filled, once one has been.
+    /// </summary>
+    public Settings()
+    {
+        if (s_section is null)
+            return;
+
+        foreach (PropertyInfo property in typeof(Settings).GetProperties())
+            property.SetValue(this, s_section[property.Name]);
+    }
+
+    public static void DefineSettings(Gemstone.Configuration.Settings settings, string settingsCategory = "ICCPConfigLoader")
     {
         // The section is kept in a static field, so each call replaces the section used by any
         // earlier call.
