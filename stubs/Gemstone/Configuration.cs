@@ -12,7 +12,6 @@ namespace Gemstone.Configuration;
 public enum ConfigurationOperation
 {
     Disabled,
-    ReadOnly,
     ReadWrite
 }
 

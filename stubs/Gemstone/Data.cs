@@ -13,7 +13,6 @@ namespace Gemstone.Data
     public enum DatabaseType
     {
         SQLServer,
-        SQLite,
         Other
     }
 
@@ -46,12 +45,7 @@ namespace Gemstone.Data
             Connection.ConnectionString = builder.ConnectionString;
             Connection.Open();
 
-            DatabaseType = connectionType.Name switch
-            {
-                "SqlConnection" => DatabaseType.SQLServer,
-                "SqliteConnection" => DatabaseType.SQLite,
-                _ => DatabaseType.Other
-            };
+            DatabaseType = connectionType.Name == "SqlConnection" ? DatabaseType.SQLServer : DatabaseType.Other;
         }
 
         public DatabaseType DatabaseType { get; }
