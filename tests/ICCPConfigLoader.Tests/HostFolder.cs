@@ -41,8 +41,8 @@ internal sealed class HostFolder : IDisposable
             ["CommandDelayMilliseconds"] = "300"
         };
 
-        foreach (string setting in settings)
-            values[setting.Split('=')[0]] = setting.Split('=', 2)[1];
+        foreach (string[] setting in settings.Select(setting => setting.Split('=', 2)))
+            values[setting[0]] = setting[1];
 
         File.WriteAllLines(ProgramRunner.SettingsPath, ["[ICCPConfigLoader]", .. values.Select(value => $"{value.Key}={value.Value}")]);
         return ProgramRunner.Run(out error);
