@@ -117,9 +117,13 @@ namespace Gemstone.Data.Model
     /// </summary>
     public class TableOperations<T>(AdoDataConnection connection) where T : class, new()
     {
+        private static readonly string s_tableName = typeof(T).Name;
         private static readonly PropertyInfo[] s_properties = typeof(T).GetProperties().Where(property => property.CanRead && property.CanWrite).ToArray();
         private static readonly PropertyInfo s_primaryKey = s_properties.Single(property => property.IsDefined(typeof(PrimaryKeyAttribute)));
-        private static readonly string s_tableName = typeof(T).Name;
+        private static readonly PropertyInfo[] s_insertColumns = s_properties.Where(property => property != s_primaryKey || !s_primaryKey.GetCustomAttribute<PrimaryKeyAttribute>()!.IsIdentity).ToArray();
+        private static readonly PropertyInfo[] s_updateColumns = s_properties.Where(property => property != s_primaryKey).ToArray();
+        private static readonly string s_insertSql = $"INSERT INTO [{s_tableName}] ({string.Join(", ", s_insertColumns.Select(property => $"[{property.Name}]"))}) VALUES ({string.Join(", ", s_insertColumns.Select((_, index) => $"{{{index}}}"))})";
+        private static readonly string s_updateSql = $"UPDATE [{s_tableName}] SET {string.Join(", ", s_updateColumns.Select((property, index) => $"[{property.Name}] = {{{index}}}"))} WHERE [{s_primaryKey.Name}] = {{{s_updateColumns.Length}}}";
 
         public T? QueryRecordWhere(string filterExpression, params object?[] parameters) => QueryRecordsWhere(filterExpression, parameters).FirstOrDefault();
 
@@ -161,23 +165,9 @@ namespace Gemstone.Data.Model
             return record;
         }
 
-        public void AddNewRecord(T record)
-        {
-            bool isIdentity = s_primaryKey.GetCustomAttribute<PrimaryKeyAttribute>()!.IsIdentity;
-            PropertyInfo[] columns = s_properties.Where(property => property != s_primaryKey || !isIdentity).ToArray();
-            string names = string.Join(", ", columns.Select(property => $"[{property.Name}]"));
-            string values = string.Join(", ", columns.Select((_, index) => $"{{{index}}}"));
+        public void AddNewRecord(T record) => connection.ExecuteNonQuery(s_insertSql, s_insertColumns.Select(property => property.GetValue(record)).ToArray());
 
-            connection.ExecuteNonQuery($"INSERT INTO [{s_tableName}] ({names}) VALUES ({values})", columns.Select(property => property.GetValue(record)).ToArray());
-        }
-
-        public void UpdateRecord(T record)
-        {
-            PropertyInfo[] columns = s_properties.Where(property => property != s_primaryKey).ToArray();
-            string assignments = string.Join(", ", columns.Select((property, index) => $"[{property.Name}] = {{{index}}}"));
-
-            connection.ExecuteNonQuery($"UPDATE [{s_tableName}] SET {assignments} WHERE [{s_primaryKey.Name}] = {{{columns.Length}}}", [.. columns.Select(property => property.GetValue(record)), s_primaryKey.GetValue(record)]);
-        }
+        public void UpdateRecord(T record) => connection.ExecuteNonQuery(s_updateSql, [.. s_updateColumns.Select(property => property.GetValue(record)), s_primaryKey.GetValue(record)]);
 
         public void DeleteRecord(T record) => connection.ExecuteNonQuery($"DELETE FROM [{s_tableName}] WHERE [{s_primaryKey.Name}] = {{0}}", s_primaryKey.GetValue(record));
     }
