@@ -131,13 +131,14 @@ public static class AdapterInitializer
                 // ignored
             }
 
-            // Kill as a fallback in case the host service ignores the EOF, then drain the
-            // readers to their natural EOF before disposing. Killing first guarantees the
-            // drainers unblock with EOF rather than us racing the disposal. Cap each join
-            // so a pathological host that keeps the pipes open past kill doesn't hang the caller.
-            process.Kill();
-            // The reader threads are joined only after the kill and wait, so they see EOF. Each
-            // join is limited to 1 s because they are background threads and cannot keep the
+            // Give the host service the timeout to work through its queued commands and exit,
+            // and kill it only as a fallback in case it ignores the EOF, then drain the readers
+            // to their natural EOF before disposing. Cap each join so a pathological host that
+            // keeps the pipes open past kill doesn't hang the caller.
+            if (!process.WaitForExit(processParams.Settings.ProcessTimeoutMilliseconds))
+                process.Kill();
+            // The reader threads are joined only after the exit or kill and wait, so they see EOF.
+            // Each join is limited to 1 s because they are background threads and cannot keep the
             // process alive.
             process.WaitForExit(processParams.Settings.ProcessTimeoutMilliseconds);
             stdoutReader.Join(1000);

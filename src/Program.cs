@@ -61,20 +61,24 @@ internal class Program
 
         ArgumentNullException.ThrowIfNull(connectionString);
 
-        Dictionary<string, string> connectionStringMap = connectionString.ParseKeyValuePairs();
-        // These two keys are always forced on, whatever the host's config file says, so the
-        // connection uses integrated security and accepts the server certificate without
-        // validation.
-        connectionStringMap["Trusted_Connection"] = "true";
-        connectionStringMap["TrustServerCertificate"] = "true";
-        connectionString = connectionStringMap.JoinKeyValuePairs();
-
         string? dataProviderString = configFile.Descendants("systemSettings").SelectMany(systemSettings => systemSettings.Elements("add"))
             .Where(element => "DataProviderString".Equals((string?)element.Attribute("name"), StringComparison.OrdinalIgnoreCase))
             .Select(element => (string?)element.Attribute("value"))
             .FirstOrDefault();
 
         ArgumentNullException.ThrowIfNull(dataProviderString);
+
+        Dictionary<string, string> connectionStringMap = connectionString.ParseKeyValuePairs();
+        // For SQL Server these two keys are forced on, whatever the host's config file says, so the
+        // connection uses integrated security and accepts the server certificate without
+        // validation. Other providers do not know these keys.
+        if (dataProviderString.Contains("SqlClient"))
+        {
+            connectionStringMap["Trusted_Connection"] = "true";
+            connectionStringMap["TrustServerCertificate"] = "true";
+        }
+
+        connectionString = connectionStringMap.JoinKeyValuePairs();
 
         return new AdoDataConnection(connectionString, GetCoreDataProviderString(dataProviderString));
     }
@@ -125,7 +129,7 @@ internal class Program
 
         // Lookup target node for this machine
         Guid? nodeID = connection.ExecuteScalar<Guid?>("SELECT ID FROM Node WHERE Name = 'Default'")
-            ?? connection.ExecuteScalar<Guid?>("SELECT TOP 1 ID FROM Node");
+            ?? connection.ExecuteScalar<Guid?>(connection.DatabaseType == DatabaseType.SQLServer ? "SELECT TOP 1 ID FROM Node" : "SELECT ID FROM Node LIMIT 1");
 
         // This fails only when the Node table is empty, because any node is accepted when none is
         // named 'Default'.

@@ -20,29 +20,13 @@ namespace Gemstone.Data
     {
         /// <summary>
         /// Opens the connection type that the provider string names (AssemblyName, ConnectionType).
-        /// A connection-string key that the provider does not accept is left out.
         /// </summary>
         public AdoDataConnection(string connectionString, string dataProviderString)
         {
             Dictionary<string, string> provider = dataProviderString.ParseKeyValuePairs();
             Type connectionType = Assembly.Load(provider["AssemblyName"]).GetType(provider["ConnectionType"], true)!;
             Connection = (DbConnection)Activator.CreateInstance(connectionType)!;
-
-            DbConnectionStringBuilder builder = DbProviderFactories.GetFactory(Connection)?.CreateConnectionStringBuilder() ?? new DbConnectionStringBuilder();
-
-            foreach ((string key, string value) in connectionString.ParseKeyValuePairs())
-            {
-                try
-                {
-                    builder[key] = value;
-                }
-                catch (ArgumentException)
-                {
-                    // Not a key of this provider
-                }
-            }
-
-            Connection.ConnectionString = builder.ConnectionString;
+            Connection.ConnectionString = connectionString;
             Connection.Open();
 
             DatabaseType = connectionType.Name == "SqlConnection" ? DatabaseType.SQLServer : DatabaseType.Other;

@@ -132,7 +132,9 @@ public class JobTests
         host.Run();
         Assert.False(File.Exists(log));
 
-        Assert.Contains("Initialized 2 adapters.", host.Run("InitializeAdapters=true"));
+        // A host that is still working through its commands when its input ends is given time to finish.
+        File.WriteAllText(host.In("openPDCConsole"), File.ReadAllText(host.In("openPDCConsole")).Replace("while", "sleep 1\nwhile"));
+        Assert.Contains("Initialized 2 adapters.", host.Run("InitializeAdapters=true", "CommandDelayMilliseconds=0"));
         Assert.Equal(["init SUBSTATION_A", "init SUBSTATION_C"], File.ReadAllLines(log));
 
         string output = host.Run("InitializeAdapters=true", $"ConsolePath={host.In("missing")}");
