@@ -39,8 +39,8 @@ public static class DatasetPacker
         {
             // The number is padded to numberWidth but can grow past it. With width 2: 7 gives "07"
             // and 123 gives "123".
-            int texifiedWidth = Math.Max(numberWidth, index.ToString().Length);
-            return processParams.Settings.DatasetPrefix + index.ToString().PadLeft(texifiedWidth, '0');
+            int paddedWidth = Math.Max(numberWidth, index.ToString().Length);
+            return processParams.Settings.DatasetPrefix + index.ToString().PadLeft(paddedWidth, '0');
         }
 
         void Flush()
@@ -56,7 +56,7 @@ public static class DatasetPacker
             // A point that cannot fit even in an empty dataset stops the whole pack, because no
             // dataset could ever hold it.
             if (encSize > targetMax)
-                throw new InvalidOperationException($"Point '{tagName}' of type '{dataType}' at estimated {encSize:N0} bytes exceeds available MMS PDU " + $"size ({targetMax:N0} bytes) for dataset '{DatasetName(dsIndex)}'.");
+                throw new InvalidOperationException($"Point '{tagName}' of type '{dataType}' at estimated {encSize:N0} bytes exceeds available MMS PDU size ({targetMax:N0} bytes) for dataset '{DatasetName(dsIndex)}'.");
 
             // This is a greedy first-fit in order, so a dataset is closed as soon as the next
             // point would overflow it, and points are never reordered to fill gaps.
@@ -98,8 +98,7 @@ public static class DatasetPacker
 
     private static int CalculateEstimatedPointSize(string tagName, string? domainName)
     {
-        int nameSize = GetObjectNameSize(domainName, tagName);
-        return nameSize + ObjectNameOverhead;
+        return GetObjectNameSize(domainName, tagName) + ObjectNameOverhead;
     }
 
     private static int BitLength(int n)
