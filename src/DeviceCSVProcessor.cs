@@ -20,8 +20,8 @@ public static class DeviceCSVProcessor
         Console.WriteLine($"\nProcessing device CSV file \"{processParams.Settings.DeviceCSVFilePath}\" with {deviceRowCount:N0} rows...");
 
         int totalProcessed = 0;
-        double elapsedMsg = 0.0D;
-        int msgCount = 0;
+        double elapsedSeconds = 0.0D;
+        int totalTagCount = 0;
 
         foreach (DeviceCSVRow row in deviceRows)
         {
@@ -34,22 +34,20 @@ public static class DeviceCSVProcessor
                 continue;
 
             stopWatch.Stop();
-            // Despite its name, this total is kept in seconds, and avgSpeed is seconds per tag.
-            elapsedMsg += stopWatch.Elapsed.TotalSeconds;
-            msgCount += tagCount;
+            elapsedSeconds += stopWatch.Elapsed.TotalSeconds;
+            totalTagCount += tagCount;
             totalProcessed++;
 
             string estTime;
 
-            if (msgCount > 0)
+            if (totalTagCount > 0)
             {
-                double avgSpeed = elapsedMsg / msgCount;
-                // This is really the average number of tags per device. The estimate of remaining
-                // time is remaining devices × average tags × seconds per tag.
-                double devicesRemainingPercent = (double)msgCount / totalProcessed;
-                double timeLeft = (deviceRowCount - totalProcessed) * devicesRemainingPercent;
+                double secondsPerTag = elapsedSeconds / totalTagCount;
+                // The estimate of remaining time is remaining devices × average tags × seconds per tag.
+                double averageTagsPerDevice = (double)totalTagCount / totalProcessed;
+                double tagsRemaining = (deviceRowCount - totalProcessed) * averageTagsPerDevice;
 
-                estTime = Time.ToElapsedTimeString(avgSpeed * timeLeft, 2);
+                estTime = Time.ToElapsedTimeString(secondsPerTag * tagsRemaining, 2);
             }
             else
             {
@@ -58,7 +56,7 @@ public static class DeviceCSVProcessor
 
             Console.WriteLine("\nProcessing complete for " + processedDevice + "\n");
             Console.WriteLine($"{totalProcessed:N0} out of {deviceRowCount:N0} CSV device rows processed, {(double)totalProcessed / deviceRowCount * 100.0D:F2}% complete...");
-            Console.WriteLine($"{msgCount:N0} total tag map rows processed");
+            Console.WriteLine($"{totalTagCount:N0} total tag map rows processed");
 
             if (deviceRowCount - totalProcessed > 0)
                 Console.WriteLine("Estimated time remaining: " + estTime);
@@ -90,21 +88,21 @@ public static class DeviceCSVProcessor
                 continue;
 
             string[] data = Common.ParseCSVLine(line);
-            Dictionary<string, string> dataset = [];
+            Dictionary<string, string> columnValues = [];
 
             // Columns are matched by header name with exact case. Extra data cells beyond the
             // headers, or headers without cells, are ignored.
             for (int i = 0; i < headers.Length && i < data.Length; i++)
-                dataset[headers[i].Trim()] = data[i].Trim();
+                columnValues[headers[i].Trim()] = data[i].Trim();
 
-            if (!dataset.TryGetValue("Name", out string? name) || string.IsNullOrWhiteSpace(name))
+            if (!columnValues.TryGetValue("Name", out string? name) || string.IsNullOrWhiteSpace(name))
                 continue;
 
             deviceRows.Add(new DeviceCSVRow
             {
                 Name = name,
-                ConnectionString = dataset.GetValueOrDefault("ConnectionString", "") ?? "",
-                TagMapFileName = dataset.GetValueOrDefault("TagMapFileName", "") ?? ""
+                ConnectionString = columnValues.GetValueOrDefault("ConnectionString", "") ?? "",
+                TagMapFileName = columnValues.GetValueOrDefault("TagMapFileName", "") ?? ""
             });
         }
 
@@ -116,24 +114,22 @@ public static class DeviceCSVProcessor
     // Returns the cleaned device name and tag count so callers can track progress.
     private static (string? processedDevice, int tagCount) ProcessDeviceCSVRow(ProcessParameters processParams, DeviceCSVRow deviceInfo)
     {
-        string companyName = deviceInfo.Name;
+        string deviceName = deviceInfo.Name;
 
         // Name fields that still start with '#' or ';' are caught here, such as rows whose comment
         // marker sits after leading spaces.
-        if (companyName.StartsWith('#') || companyName.StartsWith(';'))
+        if (deviceName.StartsWith('#') || deviceName.StartsWith(';'))
         {
-            Console.WriteLine($">> Skipping device: {companyName[1..]} -- row commented out in CSV file");
+            Console.WriteLine($">> Skipping device: {deviceName[1..]} -- row commented out in CSV file");
             return (null, 0);
         }
 
-        string deviceName = Common.GetCleanIdentifier(companyName);
+        string deviceAcronym = Common.GetCleanIdentifier(deviceName);
 
         Console.WriteLine();
-        Console.WriteLine(">> Processing device: " + companyName);
+        Console.WriteLine(">> Processing device: " + deviceName);
 
-        string connectionString = deviceInfo.ConnectionString;
-
-        Device? deviceRecord = DeviceOperations.GetDeviceRecord(processParams.DeviceTable, processParams.NodeID, processParams.HistorianID, processParams.ProtocolID, deviceName, companyName, connectionString, processParams.Settings.DefaultEnableDevices);
+        Device? deviceRecord = DeviceOperations.GetDeviceRecord(processParams.DeviceTable, processParams.NodeID, processParams.HistorianID, processParams.ProtocolID, deviceAcronym, deviceName, deviceInfo.ConnectionString, processParams.Settings.DefaultEnableDevices);
 
         if (deviceRecord == null)
             return (null, 0);
@@ -142,9 +138,8 @@ public static class DeviceCSVProcessor
 
         // Read tag map CSV rows
         List<TagMapRow> tagMapResults = ReadTagMapCSV(processParams, tagMapPath);
-        int rowCount = tagMapResults.Count;
 
-        Console.WriteLine($"      Processing tag map \"{Path.GetFileName(tagMapPath)}\" with {rowCount:N0} rows...");
+        Console.WriteLine($"      Processing tag map \"{Path.GetFileName(tagMapPath)}\" with {tagMapResults.Count:N0} rows...");
 
         // The measurement cache is loaded per device and cleared after its tags are processed, so
         // only one device's measurements are held at a time.
@@ -218,7 +213,7 @@ public static class DeviceCSVProcessor
 
         // The cleaned name is returned instead of the CSV name, because the host's init command is
         // keyed on it.
-        return (deviceName, currentRow);
+        return (deviceAcronym, currentRow);
     }
 
     // Reads a tag map CSV file and converts each data row into a TagMapRow
@@ -247,31 +242,31 @@ public static class DeviceCSVProcessor
                 continue;
 
             string[] data = Common.ParseCSVLine(line);
-            Dictionary<string, string> dataset = [];
+            Dictionary<string, string> columnValues = [];
 
             for (int i = 0; i < headers.Length && i < data.Length; i++)
-                dataset[headers[i].Trim()] = data[i].Trim();
+                columnValues[headers[i].Trim()] = data[i].Trim();
 
             // Extract values using configured column names
-            string tagName = !string.IsNullOrEmpty(settings.ColTagName) && dataset.TryGetValue(settings.ColTagName, out string? tagValue)
+            string tagName = !string.IsNullOrEmpty(settings.ColTagName) && columnValues.TryGetValue(settings.ColTagName, out string? tagValue)
                 ? tagValue?.Trim().Trim('\'') ?? ""
                 : "";
 
-            string ouputName = !string.IsNullOrEmpty(settings.ColOutputName) && dataset.TryGetValue(settings.ColOutputName, out string? outputValue)
+            string outputName = !string.IsNullOrEmpty(settings.ColOutputName) && columnValues.TryGetValue(settings.ColOutputName, out string? outputValue)
                 ? outputValue?.Trim() ?? ""
                 : "";
 
-            string csvDataType = !string.IsNullOrEmpty(settings.ColDataType) && dataset.TryGetValue(settings.ColDataType, out string? dataValue)
+            string csvDataType = !string.IsNullOrEmpty(settings.ColDataType) && columnValues.TryGetValue(settings.ColDataType, out string? dataValue)
                 ? dataValue?.Trim() ?? ""
                 : "";
 
-            string signalID = !string.IsNullOrEmpty(settings.ColSignalID) && dataset.TryGetValue(settings.ColSignalID, out string? signalValue)
+            string signalID = !string.IsNullOrEmpty(settings.ColSignalID) && columnValues.TryGetValue(settings.ColSignalID, out string? signalValue)
                 ? signalValue?.Trim() ?? ""
                 : "";
 
             // When no scope column is configured, the scope defaults to "VMD", which then adds no
             // scope prefix to the ICCP point name.
-            string scope = !string.IsNullOrEmpty(settings.ColScope) && dataset.TryGetValue(settings.ColScope, out string? scopeValue)
+            string scope = !string.IsNullOrEmpty(settings.ColScope) && columnValues.TryGetValue(settings.ColScope, out string? scopeValue)
                 ? Settings.ExtractScope(scopeValue ?? "")
                 : "VMD";
 
@@ -283,7 +278,7 @@ public static class DeviceCSVProcessor
             tagMapRows.Add(new TagMapRow
             {
                 TagName = tagName,
-                OutputName = ouputName,
+                OutputName = outputName,
                 CsvDataType = csvDataType,
                 SignalID = signalID,
                 Scope = scope
@@ -335,34 +330,34 @@ public static class DeviceCSVProcessor
         string tagPrefix = iccpType == "DIGI" ? "DV" : "AV";
 
         // Construct point names using normalized CSV field values
-        string pointNameVal;
+        string pointTag;
 
         if (!string.IsNullOrEmpty(tagMapRow.OutputName))
         {
-            pointNameVal = Common.GetCleanIdentifier(tagMapRow.OutputName);
+            pointTag = Common.GetCleanIdentifier(tagMapRow.OutputName);
         }
         else
         {
             // When no output column value is given, the generated point name includes the type and
             // index. Reordering tag map rows therefore renames points.
-            pointNameVal = $"{processParams.CompanyAcronym}_{deviceRecord.Acronym}-{tagName}:{iccpType}{index}";
+            pointTag = $"{processParams.CompanyAcronym}_{deviceRecord.Acronym}-{tagName}:{iccpType}{index}";
         }
 
-        string logicalDeviceName = $"{deviceRecord.Acronym}-{tagPrefix}{index}";
+        string signalReference = $"{deviceRecord.Acronym}-{tagPrefix}{index}";
         string fileScope = tagMapRow.Scope;
 
         string description = $"{deviceRecord.Name} {char.ToUpper(rawMappedType[0])}{rawMappedType[1..]} {rawTagName} in {fileScope} scope -- {iccpType} {index}";
-        string dataSetId = tagMapRow.SignalID;
+        string signalID = tagMapRow.SignalID;
 
-        if (!string.IsNullOrEmpty(dataSetId))
-            description += $", ID: {dataSetId}";
+        if (!string.IsNullOrEmpty(signalID))
+            description += $", ID: {signalID}";
 
         // Build the ICCP point tag for the measurement
         string scopeSegment = fileScope == "VMD" ? "" : fileScope + "/";
         string iccpPointName = $"ICCP{{{scopeSegment}{rawTagName}:{rawMappedType}}}";
 
         // Add to measurement table
-        MeasurementOperations.GetMeasurementRecord(processParams.MeasurementTable, deviceRecord.ID, deviceRecord.HistorianID, processParams.SignalTypeIDs[iccpType], pointNameVal, iccpPointName, logicalDeviceName, 1.0D, description, dataSetId, processParams.MeasurementCache);
+        MeasurementOperations.GetMeasurementRecord(processParams.MeasurementTable, deviceRecord.ID, deviceRecord.HistorianID, processParams.SignalTypeIDs[iccpType], pointTag, iccpPointName, signalReference, 1.0D, description, signalID, processParams.MeasurementCache);
 
         // The raw tag name, not the cleaned one, is returned for packing and configuration, so
         // size estimates use the raw text.
