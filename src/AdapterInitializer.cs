@@ -64,9 +64,8 @@ public static class AdapterInitializer
             for (int i = 0; !connected && i < 50; i++)
                 Thread.Sleep(100);
 
-            // Despite its name, this value is the pause in milliseconds after each flush of a
-            // batch of commands, not a batch count.
-            int batchSize = processParams.Settings.CommandDelayMilliseconds;
+            // The pause in milliseconds after each flush of a batch of commands.
+            int commandDelay = processParams.Settings.CommandDelayMilliseconds;
 
             if (connected)
             {
@@ -99,7 +98,7 @@ public static class AdapterInitializer
                     if (commandCount % 20 == 0)
                     {
                         FlushCommands(process, ioLock);
-                        Thread.Sleep(batchSize);
+                        Thread.Sleep(commandDelay);
                     }
                 }
 
@@ -108,7 +107,7 @@ public static class AdapterInitializer
                 if (commandCount % 20 != 0)
                 {
                     FlushCommands(process, ioLock);
-                    Thread.Sleep(batchSize);
+                    Thread.Sleep(commandDelay);
                 }
 
                 Console.WriteLine();
