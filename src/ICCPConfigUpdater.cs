@@ -111,12 +111,12 @@ public static class ICCPConfigUpdater
 
             XElement cdsVars = new XElement("CdsVars");
             cdsVars.SetAttributeValue("Count", ds.Points.Count.ToString());
-            foreach (string var in ds.Points)
+            foreach (string point in ds.Points)
             {
                 XElement cdsVar = new XElement("CdsVar");
                 cdsVar.SetAttributeValue("Scope", "ICC");
                 cdsVar.SetAttributeValue("Type", "Dv");
-                cdsVar.SetAttributeValue("Name", var);
+                cdsVar.SetAttributeValue("Name", point);
                 cdsVars.Add(cdsVar);
             }
             cds.Add(cdsVars);
