@@ -152,7 +152,7 @@ public static class DeviceCSVProcessor
         };
 
         int currentRow = 0;
-        DateTime trigger = DateTime.Now;
+        DateTime lastProgressUpdate = DateTime.Now;
         List<(string tagName, string dataType)> discoveredPoints = [];
 
         foreach (TagMapRow tagMapRow in tagMapResults)
@@ -165,10 +165,10 @@ public static class DeviceCSVProcessor
             currentRow++;
 
             // Show progress every 2 seconds
-            if ((DateTime.Now - trigger).TotalSeconds >= 2.0D)
+            if ((DateTime.Now - lastProgressUpdate).TotalSeconds >= 2.0D)
             {
                 Console.WriteLine($"         >> Processed {currentRow:N0} ICCP measurement definitions so far...");
-                trigger = DateTime.Now;
+                lastProgressUpdate = DateTime.Now;
             }
         }
 
@@ -344,16 +344,16 @@ public static class DeviceCSVProcessor
         }
 
         string signalReference = $"{deviceRecord.Acronym}-{tagPrefix}{index}";
-        string fileScope = tagMapRow.Scope;
+        string scope = tagMapRow.Scope;
 
-        string description = $"{deviceRecord.Name} {char.ToUpper(rawMappedType[0])}{rawMappedType[1..]} {rawTagName} in {fileScope} scope -- {iccpType} {index}";
+        string description = $"{deviceRecord.Name} {char.ToUpper(rawMappedType[0])}{rawMappedType[1..]} {rawTagName} in {scope} scope -- {iccpType} {index}";
         string signalID = tagMapRow.SignalID;
 
         if (!string.IsNullOrEmpty(signalID))
             description += $", ID: {signalID}";
 
         // Build the ICCP point tag for the measurement
-        string scopeSegment = fileScope == "VMD" ? "" : fileScope + "/";
+        string scopeSegment = scope == "VMD" ? "" : scope + "/";
         string iccpPointName = $"ICCP{{{scopeSegment}{rawTagName}:{rawMappedType}}}";
 
         // Add to measurement table
