@@ -97,19 +97,11 @@ namespace Gemstone.Expressions.Model
 
     public class TypeRegistry
     {
-        private readonly Dictionary<string, object> m_symbols = [];
+        private readonly Interpreter m_interpreter = new();
 
-        public void RegisterSymbol(string name, object value) => m_symbols[name] = value;
+        public void RegisterSymbol(string name, object value) => m_interpreter.SetVariable(name, value);
 
-        internal object? Evaluate(string expression)
-        {
-            Interpreter interpreter = new();
-
-            foreach ((string name, object value) in m_symbols)
-                interpreter.SetVariable(name, value);
-
-            return interpreter.Eval(expression);
-        }
+        internal object? Evaluate(string expression) => m_interpreter.Eval(expression);
     }
 
     public static class ValueExpressionParser
